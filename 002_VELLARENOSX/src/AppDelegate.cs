@@ -8,10 +8,8 @@ using VELLAREN.Core.Logging;
 using VELLAREN.Core.Metrics;
 using VELLAREN.Core.Models;
 using VELLAREN.Core.Preferences;
-using VELLAREN.Core.Resources;
 using VELLAREN.Core.Utils;
 using VELLAREN.OSX.DI;
-using VELLAREN.OSX.Extensions;
 using VELLAREN.OSX.ViewControllers;
 using VELLAREN.OSX.ViewControllers.Model;
 using Autofac;
@@ -49,7 +47,7 @@ public class AppDelegate : NSApplicationDelegate
 
         // Check if the app folder can be written to and read from
         // If either the read or the write was unsuccessful we display an error and exit
-        var appDataDirectory = Path.Combine(FileSystemUtil.GetAppDataDirectory(), "AWSVPNClient");
+        var appDataDirectory = OsxAppContainer.VellarenAppDataFolderPath;
         // The probe runs before any service is resolved. Terminate is requested when it fails, but
         // this constructor keeps running, so the resolves below still run.
         if (!CanReadAndWriteAppDataDirectory(appDataDirectory))

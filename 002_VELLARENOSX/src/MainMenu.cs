@@ -5,7 +5,7 @@ using AppKit;
 using VELLAREN.Core;
 using VELLAREN.Core.DI;
 using VELLAREN.Core.Metrics;
-using VELLAREN.Core.Resources;
+using VELLAREN.Core.Logging;
 using VELLAREN.OSX.DI;
 using Autofac;
 using Foundation;
@@ -31,14 +31,14 @@ namespace VELLAREN.OSX
                 }
                 catch (Exception ex)
                 {
-                    string alertMessage = string.Format(Strings.ProfileManagerResolveUnknownErrorMessage, Path.Combine(CoreContainer.VellarenAppDataFolderPath, "ConnectionProfiles"));
+                    string alertMessage = string.Format(Strings.ProfileManagerResolveUnknownErrorMessage, Path.Combine(OsxAppContainer.VellarenAppDataFolderPath, "ConnectionProfiles"));
                     // An access denial arrives nested two levels deep in the exception that
                     // resolution throws. Only that nesting gets the permission-specific message;
                     // anything else falls back to the generic profile-folder message.
                     if (ex.InnerException?.InnerException is UnauthorizedAccessException)
                     {
                         Log.Error($"UnauthorizedAccessException while resolving profileManager, stack trace: {ex.StackTrace}");
-                        alertMessage = string.Format(Strings.DIResolveUnauthorizedAccessMessage, CoreContainer.VellarenAppDataFolderPath);
+                        alertMessage = string.Format(Strings.DIResolveUnauthorizedAccessMessage, OsxAppContainer.VellarenAppDataFolderPath);
                     }
                     else
                     {

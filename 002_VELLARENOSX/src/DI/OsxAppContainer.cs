@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using VELLAREN.Core;
 using VELLAREN.Core.DI;
-using VELLAREN.OSX.Authentication;
 using VELLAREN.OSX.Configuration;
 using VELLAREN.OSX.DI.Modules;
 

@@ -9,7 +9,6 @@ using VELLAREN.OSX.DI;
 using VELLAREN.OSX.Utils;
 using Autofac;
 using AppKit;
-using CoreAnimation;
 using CoreGraphics;
 using Foundation;
 

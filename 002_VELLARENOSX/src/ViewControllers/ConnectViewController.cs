@@ -5,7 +5,6 @@ using AppKit;
 using Autofac;
 using CoreGraphics;
 using Foundation;
-using ObjCRuntime;
 
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.Logging;

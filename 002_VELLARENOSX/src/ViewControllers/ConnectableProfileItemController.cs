@@ -2,7 +2,6 @@ using System;
 
 using AppKit;
 using Foundation;
-using WebKit;
 
 using VELLAREN.Core.DataModels;
 

@@ -79,7 +79,7 @@ namespace VELLAREN.OSX.ViewControllers.Model
         /// True for an empty list, since All holds when there is nothing to check.
         /// </summary>
         public Boolean AllowProfilesManagement => 
-            this.ConnectableProfiles.All(p => p.State == ConnectionState.DISCONNECTED); 
+            this.ConnectableProfiles.All(p => p.State == ConnectionState.Disconnected); 
 
         public bool AllowConnectionDetails => 
             this.ConnectableProfiles.Any(p => p.ShouldShowConnectionDetails); 
