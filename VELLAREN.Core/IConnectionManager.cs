@@ -15,7 +15,14 @@ namespace VELLAREN.Core
         ConnectionStateEvent ConnectionStateEvent { get; }
         ConnectionMetadata? ConnectionMetadata { get; }
         Action<string>? DetailsHandler { get; set; }
+        /// <summary>Bytes received and sent through the tunnel in the current or last connection.</summary>
+        long BytesIn { get; }
+        long BytesOut { get; }
 
+        /// <summary>
+        /// Starts a connection, asking for credentials through requestCredentials; timeout is the time in
+        /// ms the VPN process gets to open its control interface.
+        /// </summary>
         Task Connect(Action<TaskCompletionSource<Credentials>, CredentialRequestArgs> requestCredentials, int timeout);
         Task Disconnect();
         Task CancelConnection();

@@ -1,3 +1,4 @@
+using VELLAREN.Core.Metadata;
 using System.Collections.ObjectModel;
 using VELLAREN.Core.DataModels;
 

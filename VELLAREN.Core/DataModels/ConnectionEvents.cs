@@ -66,4 +66,42 @@ namespace VELLAREN.Core.DataModels
         public string LocalNetworkCidrString { get; set; } = "";
         public bool OvpnStartedWithNoLanCidrsFlag { get; set; }
     }
+
+    /// <summary>
+    /// A credential request for the login window: the task to complete, what to ask, and the
+    /// profile's state when the attempt began.
+    /// </summary>
+    public class GetCredentialEvent : EventArgs
+    {
+        public GetCredentialEvent(TaskCompletionSource<Credentials> taskToExecute, CredentialRequestArgs taskArgs, ConnectionState connectionState)
+        {
+            TaskToExecute = taskToExecute;
+            TaskArgs = taskArgs;
+            ConnectionState = connectionState;
+        }
+
+        public TaskCompletionSource<Credentials> TaskToExecute { get; }
+        public CredentialRequestArgs TaskArgs { get; }
+        public ConnectionState ConnectionState { get; }
+    }
+
+    public class ErrorAlertEvent : EventArgs
+    {
+        public ErrorAlertEvent(string errorMessage)
+        {
+            ErrorMessage = errorMessage;
+        }
+
+        public string ErrorMessage { get; }
+    }
+
+    public class BannerAppearEvent : EventArgs
+    {
+        public BannerAppearEvent(string complianceMessage)
+        {
+            ComplianceMessage = complianceMessage;
+        }
+
+        public string ComplianceMessage { get; }
+    }
 }

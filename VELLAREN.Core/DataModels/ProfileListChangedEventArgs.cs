@@ -1,3 +1,4 @@
+using VELLAREN.Core.Metadata;
 namespace VELLAREN.Core.DataModels
 {
     public class ProfileListChangedEventArgs : EventArgs

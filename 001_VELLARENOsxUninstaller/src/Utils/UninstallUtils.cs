@@ -52,9 +52,9 @@ namespace VELLAREN.OsxUninstaller.Utils
                 return "uninstall failed";
             
             string possibleResult = null;
-            // The reader may still be running right after exit. In that case null is returned,
-            // which the caller shows as the generic message.
-            if (outputTcs.Task.IsCompleted)
+            // Exit closes the helper's output, so the reader ends just after it. A reader still
+            // blocked a second later (output held open) gives null, the caller's generic message.
+            if (await Task.WhenAny(outputTcs.Task, Task.Delay(1000)) == outputTcs.Task)
                 possibleResult = outputTcs.Task.Result;   
 
             return possibleResult;

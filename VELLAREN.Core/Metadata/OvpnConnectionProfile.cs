@@ -1,4 +1,4 @@
-namespace VELLAREN.Core.DataModels
+namespace VELLAREN.Core.Metadata
 {
     /// <summary>
     /// A stored connection profile: its display name, the user's OpenVPN config and its endpoint id.

@@ -1,0 +1,10 @@
+namespace VELLAREN.Core
+{
+    /// <summary>
+    /// Checks for new versions of the app and offers them to the user.
+    /// </summary>
+    public interface IUpdater
+    {
+        void StartUpdateChecks();
+    }
+}
