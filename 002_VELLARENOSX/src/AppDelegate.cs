@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using AppKit;
 using VELLAREN.Core;
-using VELLAREN.Core.Client.Osx;
 using VELLAREN.Core.Logging;
 using VELLAREN.Core.Metrics;
 using VELLAREN.Core.Models;

@@ -3,7 +3,6 @@ using AppKit;
 using System;
 
 using VELLAREN.Core;
-using VELLAREN.Core.Client.Osx;
 using VELLAREN.Core.Logging;
 using VELLAREN.Core.Metrics;
 using VELLAREN.Core.Utils;

@@ -1,5 +1,6 @@
 using Autofac;
 using VELLAREN.Core.Metrics;
+using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Preferences;
 
 namespace VELLAREN.Core.DI
@@ -32,6 +33,11 @@ namespace VELLAREN.Core.DI
             builder.Register(c => new CrashManager(c.Resolve<IMetricsClient>(), dataFolderPath, logsFolderPath, logUploadServerUrl)).SingleInstance();
             builder.Register(c => new DiskUsageReporter(c.Resolve<IMetricsClient>(), dataFolderPath)).SingleInstance();
             builder.Register(c => new PreferencesManager(dataFolderPath)).As<IPreferencesManager>().SingleInstance();
+            builder.RegisterType<BannerMessageMetricsUtility>().SingleInstance();
+            builder.RegisterType<ConnectionCoordinator>().As<IConnectionCoordinator>().SingleInstance();
+            // One manager per profile, resolved in a child scope that is disposed at once: the
+            // scope must not own it.
+            builder.RegisterType<OvpnConnectionManager>().As<IConnectionManager>().InstancePerDependency().ExternallyOwned();
         }
     }
 }

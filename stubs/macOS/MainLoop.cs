@@ -304,7 +304,7 @@ internal static class MainLoop
             NSTextField f => (Quote(f.StringValue), ""),
             NSButton b => ($"[{b.Title}]", ""),
             NSProgressIndicator p => (p.Indeterminate ? "progress (indeterminate)" : $"progress {p.DoubleValue:0.#} of {p.MinValue:0.#}-{p.MaxValue:0.#}", ""),
-            NSTextView t => ("text", string.Concat(t.Value.Split('\n').Select(l => "\n" + indent + l))),
+            NSTextView t => ("text", Text(t.Value.Split('\n'), indent)),
             NSTableView t => ($"table, {t.RowCount} rows", Table(t, indent)),
             NSCollectionView c => ($"{c.Items.Count} items", Items(c, indent)),
             NSBox b => ("box" + (b.Title == "" ? "" : " " + Quote(b.Title)), ""),
@@ -315,6 +315,10 @@ internal static class MainLoop
         if (view.HiddenOrHasHiddenAncestor) head += " (hidden)";
         return head + body;
     }
+
+    /// <summary>The first 20 lines of a text view.</summary>
+    static string Text(string[] lines, string indent) => string.Concat(lines.Take(20).Select(l => "\n" + indent + l)) +
+        (lines.Length > 20 ? $"\n{indent}({lines.Length - 20} more lines)" : "");
 
     static string Quote(string s) => "\"" + s.Replace("\n", "\\n") + "\"";
 

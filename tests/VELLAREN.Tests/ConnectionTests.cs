@@ -3,8 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using VELLAREN.Core;
 using VELLAREN.Core.DataModels;
+using VELLAREN.Core.Metadata;
 using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Utils;
+using VELLAREN.OSX.ViewControllers.Model;
 using Xunit;
 
 namespace VELLAREN.Tests;
@@ -146,23 +148,26 @@ public class ConnectionTests(VpnServerFixture server) : IClassFixture<VpnServerF
     private static int ClientPid() => int.Parse(File.ReadAllLines(Path.Combine(Path.GetTempPath(), "VELLARENHelperTool.openvpn.pids"))[^1]);
 
     [Fact]
-    public async Task ConnectsWithPasswordShowsBannerAndDisconnects()
+    public async Task ProfileConnectsThroughLoginShowsBannerAndDisconnects()
     {
-        var coordinator = new ConnectionCoordinator();
-        var attempt = new Attempt(server.PasswordProfile, coordinator, Alice);
-        await attempt.Connect();
+        var profile = ConnectableProfile.Init(new OvpnConnectionProfile { ProfileName = "vpn-test", OvpnConfigFilePath = server.PasswordProfile });
+        var requests = new List<GetCredentialEvent>();
+        var banners = new List<string>();
+        var alerts = new List<string>();
+        profile.GetCredentialEventHandler += (_, e) => { requests.Add(e); e.TaskToExecute.SetResult(Alice); };
+        profile.BannerAppearEventHandler += (_, e) => banners.Add(e.ComplianceMessage);
+        profile.ErrorAlertEventHandler += (_, e) => alerts.Add(e.ErrorMessage);
+
+        await profile.HandleButtonClickedAsync();
+        VpnServerFixture.Wait(() => profile.State == ConnectionState.Connected);
         int pid = ClientPid();
+        Assert.False(requests.Single().TaskArgs.ShouldChallenge);
+        Assert.Equal(VpnServerFixture.Banner, banners.Single());
+        Assert.True(profile.IsConnected && OpenVpnRunning(pid));
 
-        Assert.Equal(new[] { ConnectionState.Initial, ConnectionState.Authenticating, ConnectionState.Connected }, attempt.Seen);
-        Assert.False(attempt.Requests.Single().ShouldChallenge);
-        Assert.Equal(VpnServerFixture.Banner, attempt.Banners.Single());
-        Assert.NotNull(attempt.Manager.ConnectionMetadata);
-        Assert.True(OpenVpnRunning(pid));
-
-        // Quitting the app disconnects through the coordinator.
-        await coordinator.DisconnectAllAsync();
-        Assert.Equal(new[] { ConnectionState.Disconnecting, ConnectionState.Disconnected }, attempt.Seen[3..]);
-        Assert.Null(attempt.LastError);
+        await profile.HandleButtonClickedAsync();
+        Assert.Equal(ConnectionState.Disconnected, profile.State);
+        Assert.Empty(alerts);
         Assert.False(OpenVpnRunning(pid));
     }
 
@@ -240,16 +245,24 @@ public class ConnectionTests(VpnServerFixture server) : IClassFixture<VpnServerF
     }
 
     [Fact]
-    public async Task SixthConnectionIsRefused()
+    public async Task SixthConnectionIsRefusedAndQuitDisconnectsAll()
     {
         var coordinator = new ConnectionCoordinator();
-        for (int i = 0; i < ConnectionCoordinator.MaxConnections; i++)
+        var live = new Attempt(server.PasswordProfile, coordinator, Alice);
+        await live.Connect();
+        int pid = ClientPid();
+        for (int i = 1; i < ConnectionCoordinator.MaxConnections; i++)
             coordinator.RegisterConnectionManager(new Attempt(server.PasswordProfile, coordinator).Manager);
 
         var sixth = new Attempt(server.PasswordProfile, coordinator);
         await sixth.Connect();
         Assert.Equal(new[] { ConnectionState.Initial, ConnectionState.Disconnected }, sixth.Seen);
         Assert.IsType<MaxConnectionRegisteredException>(sixth.LastError);
+
+        // Quitting the app disconnects every registered connection.
+        await coordinator.DisconnectAllAsync();
+        Assert.Equal(ConnectionState.Disconnected, live.Seen[^1]);
+        Assert.False(OpenVpnRunning(pid));
     }
 
     [Fact]
