@@ -47,8 +47,10 @@ namespace VELLAREN.Core.OpenVpn
         {
             public readonly Action<TaskCompletionSource<Credentials>, CredentialRequestArgs> RequestCredentials = requestCredentials;
             public readonly CancellationTokenSource Cancel = new();
-            // Settled: the attempt reached Connected, Failed or its end. Ended: openvpn is gone.
+            // Settled: the attempt reached Connected, Failed or its end. Exited: openvpn is gone.
+            // Ended: openvpn is gone and the session's last event is raised.
             public readonly TaskCompletionSource Settled = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            public readonly TaskCompletionSource Exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
             public readonly TaskCompletionSource Ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
             public int Pid;
             public string Folder = "";
@@ -435,10 +437,17 @@ namespace VELLAREN.Core.OpenVpn
                 session.Client.Dispose();
             else
                 await End(session);
-            await session.Ended.Task;
-            if (raise)
-                Raise(session, ConnectionState.Disconnected, error, fromStop: true);
-            session.Settled.TrySetResult();
+            await session.Exited.Task;
+            try
+            {
+                if (raise)
+                    Raise(session, ConnectionState.Disconnected, error, fromStop: true);
+            }
+            finally
+            {
+                session.Settled.TrySetResult();
+                session.Ended.TrySetResult();
+            }
         }
 
         /// <summary>openvpn is gone (the management interface closed). Unasked, that is an error.</summary>
@@ -478,9 +487,12 @@ namespace VELLAREN.Core.OpenVpn
             }
             finally
             {
+                session.Exited.TrySetResult();
                 if (unasked)
+                {
                     session.Settled.TrySetResult();
-                session.Ended.TrySetResult();
+                    session.Ended.TrySetResult();
+                }
             }
         }
 

@@ -172,18 +172,21 @@ public class ConnectionTests(VpnServerFixture server) : IClassFixture<VpnServerF
     }
 
     [Fact]
-    public async Task WrongPasswordFailsWithAuthFailureThenRetrySucceeds()
+    public async Task WrongPasswordAlertsThenAsksAgain()
     {
-        var attempt = new Attempt(server.PasswordProfile, new ConnectionCoordinator(), new Credentials("alice", "wrong", ""), Alice);
-        await attempt.Connect();
-        Assert.Equal(ConnectionState.Failed, attempt.Seen[^1]);
-        Assert.Equal(Strings.UsernamePasswordIncorrectMessage, Assert.IsType<AuthFailureException>(attempt.LastError).CustomerFacingMessage);
+        var profile = ConnectableProfile.Init(new OvpnConnectionProfile { ProfileName = "vpn-test", OvpnConfigFilePath = server.PasswordProfile });
+        var answers = new Queue<Credentials>(new[] { new Credentials("alice", "wrong", ""), Alice });
+        var requests = new List<GetCredentialEvent>();
+        var alerts = new List<string>();
+        profile.GetCredentialEventHandler += (_, e) => { requests.Add(e); e.TaskToExecute.SetResult(answers.Dequeue()); };
+        profile.ErrorAlertEventHandler += (_, e) => alerts.Add(e.ErrorMessage);
 
-        // What the UI does on Failed: disconnect, then connect again on the same manager.
-        await attempt.Manager.Disconnect();
-        await attempt.Connect();
-        Assert.Equal(ConnectionState.Connected, attempt.Seen[^1]);
-        await attempt.Manager.Disconnect();
+        // The manager reports Failed with AuthFailureException; the profile alerts and connects again.
+        await profile.HandleButtonClickedAsync();
+        VpnServerFixture.Wait(() => profile.State == ConnectionState.Connected);
+        Assert.Equal(Strings.UsernamePasswordIncorrectMessage, alerts.Single());
+        Assert.Equal(ConnectionState.Failed, requests[1].ConnectionState);
+        await profile.HandleButtonClickedAsync();
     }
 
     [Fact]
