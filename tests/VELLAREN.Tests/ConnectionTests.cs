@@ -142,10 +142,17 @@ public class ConnectionTests(VpnServerFixture server) : IClassFixture<VpnServerF
         public Exception? LastError { get { lock (States) return States[^1].Exception; } }
     }
 
-    private static bool OpenVpnRunning(int pid) =>
-        File.Exists($"/proc/{pid}/comm") && !File.ReadAllText($"/proc/{pid}/stat").Contains(") Z");
+    private static string Read(string path)
+    {
+        try { return File.ReadAllText(path); }
+        catch (IOException) { return ""; }
+    }
 
-    private static int ClientPid() => int.Parse(File.ReadAllLines(Path.Combine(Path.GetTempPath(), "VELLARENHelperTool.openvpn.pids"))[^1]);
+    private static bool OpenVpnRunning(int pid) => Read($"/proc/{pid}/comm") == "openvpn\n" && !Read($"/proc/{pid}/stat").Contains(") Z");
+
+    /// <summary>The one client openvpn running for this fixture's profiles.</summary>
+    private int ClientPid() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name!.All(char.IsDigit))
+        .Select(int.Parse).Single(pid => OpenVpnRunning(pid) && Read($"/proc/{pid}/cmdline").Contains(server.Folder));
 
     [Fact]
     public async Task ProfileConnectsThroughLoginShowsBannerAndDisconnects()
