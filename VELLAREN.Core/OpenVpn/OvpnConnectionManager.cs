@@ -197,9 +197,16 @@ namespace VELLAREN.Core.OpenVpn
 
         private static bool IsRunning(int pid)
         {
-            // /proc/<pid>/stat: "pid (comm) state ..."; a zombie (Z) has exited.
-            var stat = $"/proc/{pid}/stat";
-            return File.Exists(stat) && File.ReadAllText(stat).Split(')')[^1].TrimStart() is var rest && rest.Length > 0 && rest[0] != 'Z' && rest[0] != 'X';
+            try
+            {
+                // /proc/<pid>/stat: "pid (comm) state ..."; a zombie (Z) has exited.
+                var state = File.ReadAllText($"/proc/{pid}/stat").Split(')')[^1].TrimStart();
+                return state.Length > 0 && state[0] is not ('Z' or 'X');
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         private static string ReadLog(Session session)
