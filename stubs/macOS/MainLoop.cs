@@ -60,6 +60,12 @@ internal static class MainLoop
         if (App.KeyWindow != printedKeyWindow) Print();     // a window opened or closed by background work
     }
 
+    /// <summary>Runs the work already queued (e.g. a refresh posted by the last command) before printing.</summary>
+    static void Settle()
+    {
+        while (early == null && queue.TryTake(out var item)) Run(item);
+    }
+
     /// <summary>The next stdin line, running the queued work while waiting; null at the end of input.</summary>
     static string ReadLine()
     {
@@ -117,12 +123,14 @@ internal static class MainLoop
     /// application is terminated (through its delegate) and queued work still runs until it exits.</summary>
     internal static void Run()
     {
+        Settle();
         Print();
         while (true)
         {
             if (ReadLine() is { } line)
             {
                 Execute(line.Trim());
+                Settle();
                 Print();
             }
             else if (!terminating)

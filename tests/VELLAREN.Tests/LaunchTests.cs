@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace VELLAREN.Tests;
+
+/// <summary>
+/// The launch job as a user meets it: the app started from a copy of its bundle, with a home of its own and its
+/// servers on 127.0.0.1. In the non-parallel collection: the app's start ends the helper's openvpn processes.
+/// </summary>
+[Collection(nameof(UpdaterTests))]
+public class LaunchTests
+{
+    [Fact]
+    public async Task AppStartsWithTheConnectWindowAndSendsItsMetricsWhenQuit()
+    {
+        var dir = Directory.CreateTempSubdirectory("launch-").FullName;
+        var bundle = Path.Combine(dir, "bundle");
+        Directory.CreateDirectory(bundle);
+        foreach (var entry in Directory.GetFileSystemEntries(AppContext.BaseDirectory))
+            File.CreateSymbolicLink(Path.Combine(bundle, Path.GetFileName(entry)), entry);
+        foreach (var name in new[] { "BELLATIA VPN Client", "BELLATIA VPN Client.dll", "Info.plist" })
+        {
+            File.Delete(Path.Combine(bundle, name));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(bundle, name));
+        }
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        var plist = Path.Combine(bundle, "Info.plist");
+        File.WriteAllText(plist, File.ReadAllText(plist)
+            .Replace("https://rollout.vendor.example", url).Replace("https://metrics.vendor.example", url + "/metrics"));
+
+        var posted = new StringBuilder();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                var path = context.Request.Url!.AbsolutePath;
+                var body = path.EndsWith("rollout-config.json") ? $"{{\"default\": \"{url}/appcast.xml\"}}"
+                    : path == "/appcast.xml" ? "<rss><channel></channel></rss>" : "";
+                if (path == "/metrics")
+                    lock (posted) posted.Append(new StreamReader(context.Request.InputStream).ReadToEnd());
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            }
+        });
+
+        var start = new ProcessStartInfo(Path.Combine(bundle, "BELLATIA VPN Client"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            WorkingDirectory = bundle
+        };
+        start.Environment["HOME"] = Directory.CreateDirectory(Path.Combine(dir, "home")).FullName;
+        using var app = Process.Start(start)!;
+        await app.StandardInput.WriteLineAsync("menu Quit BELLATIA VPN Client");
+        var output = await app.StandardOutput.ReadToEndAsync();
+        await app.WaitForExitAsync();
+
+        Assert.Equal(0, app.ExitCode);
+        Assert.Contains("=== BELLATIA VPN Client (window 1 of 1) ===", output);
+        Assert.Contains("EmptyDisconnectedProfileView: \"No saved profiles.", output);
+        Assert.Contains("=== application terminated ===", output);
+        lock (posted) Assert.Contains("CLICK_LAUNCH_DESKTOP_APP", posted.ToString());
+        Directory.Delete(dir, true);
+    }
+}
