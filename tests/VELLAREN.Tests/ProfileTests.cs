@@ -1,4 +1,6 @@
+using Autofac;
 using VELLAREN.Core;
+using VELLAREN.Core.DI;
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.Metadata;
 using VELLAREN.Core.OpenVpn;
@@ -18,7 +20,13 @@ public class ProfileTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    private IConnectionProfileManager NewManager() => new ConnectionProfileManager(dir);
+    /// <summary>The manager as the app's container builds it (the Core's module), over this test's data folder.</summary>
+    private IConnectionProfileManager NewManager()
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterModule(new CoreModule(dir, dir, "", ""));
+        return builder.Build().Resolve<IConnectionProfileManager>();
+    }
 
     private string Config(string text, string name = "client.ovpn")
     {
