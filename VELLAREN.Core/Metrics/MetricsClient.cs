@@ -12,6 +12,8 @@ namespace VELLAREN.Core.Metrics
     {
         public string DatabaseFilePath { get; }
 
+        private bool tablesReady;
+
         public MetricsClient(string databaseFilePath)
         {
             DatabaseFilePath = databaseFilePath;
@@ -55,7 +57,11 @@ namespace VELLAREN.Core.Metrics
             try
             {
                 // A record made before the app creates the tables (e.g. the crash metric) still lands.
-                DatabaseUtils.InitializeTables(DatabaseFilePath);
+                if (!tablesReady)
+                {
+                    DatabaseUtils.InitializeTables(DatabaseFilePath);
+                    tablesReady = true;
+                }
                 insert();
             }
             catch (Exception e)
