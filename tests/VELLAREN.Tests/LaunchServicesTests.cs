@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using VELLAREN.Core.Metrics;
 using VELLAREN.Core.Models;
@@ -111,9 +109,9 @@ public class LaunchServicesTests : IDisposable
         var client = new MetricsClient(Path.Combine(dir, "metrics.db"));
         client.RecordMetric("LAUNCH");
         client.RecordAnalytic("CLICK_TRAY_QUIT", 1, "say \"bye\"");
-        using var server = new OneRequestServer(status);
+        using var server = new LocalHttpServer { DefaultStatus = status };
 
-        new MetricsAgent(client, server.Url + "metrics/").Shutdown();
+        new MetricsAgent(client, server.Url + "/metrics/").Shutdown();
 
         var request = server.Received();
         Assert.Equal(("POST", "/metrics/"), (request.Method, request.Path));
@@ -131,9 +129,9 @@ public class LaunchServicesTests : IDisposable
         var logs = Directory.CreateDirectory(Path.Combine(dir, "logs")).FullName;
         File.WriteAllText(Path.Combine(logs, "vellaren-20250101.log"), "first day");
         File.WriteAllText(Path.Combine(logs, "vellaren-20250102.log"), "second day");
-        using var server = new OneRequestServer(201);
+        using var server = new LocalHttpServer { DefaultStatus = 201 };
 
-        var (success, fileName) = new CrashManager(new MetricsClient(Path.Combine(dir, "m.db")), dir, logs, server.Url + "logs").SendLogs();
+        var (success, fileName) = new CrashManager(new MetricsClient(Path.Combine(dir, "m.db")), dir, logs, server.Url + "/logs").SendLogs();
 
         Assert.True(success);
         var request = server.Received();
@@ -142,37 +140,5 @@ public class LaunchServicesTests : IDisposable
         var entries = zip.Entries.ToDictionary(e => e.Name, e => new StreamReader(e.Open()).ReadToEnd());
         Assert.Equal("first day", entries["vellaren-20250101.log"]);
         Assert.Equal("second day", entries["vellaren-20250102.log"]);
-    }
-
-    /// <summary>Answers one request on 127.0.0.1 with the given status and keeps what it received.</summary>
-    private sealed class OneRequestServer : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly Task<(string Method, string Path, byte[] Body)> received;
-        public string Url { get; }
-
-        public OneRequestServer(int status)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            received = Task.Run(async () =>
-            {
-                var context = await listener.GetContextAsync();
-                var body = new MemoryStream();
-                await context.Request.InputStream.CopyToAsync(body);
-                context.Response.StatusCode = status;
-                context.Response.Close();
-                return (context.Request.HttpMethod, context.Request.Url!.AbsolutePath, body.ToArray());
-            });
-        }
-
-        public (string Method, string Path, byte[] Body) Received() =>
-            received.Wait(TimeSpan.FromSeconds(10)) ? received.Result : throw new TimeoutException("no request arrived");
-
-        public void Dispose() => listener.Close();
     }
 }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -27,32 +25,13 @@ public class LaunchTests
             File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(bundle, name));
         }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
+        using var server = new LocalHttpServer { DefaultStatus = 200 };
+        foreach (var platform in new[] { "OSX", "OSX_ARM64" })
+            server.Files[$"/{platform}/rollout-config.json"] = (200, $"{{\"default\": \"{server.Url}/appcast.xml\"}}");
+        server.Files["/appcast.xml"] = (200, "<rss><channel></channel></rss>");
         var plist = Path.Combine(bundle, "Info.plist");
         File.WriteAllText(plist, File.ReadAllText(plist)
-            .Replace("https://rollout.vendor.example", url).Replace("https://metrics.vendor.example", url + "/metrics"));
-
-        var posted = new StringBuilder();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(url + "/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                var path = context.Request.Url!.AbsolutePath;
-                var body = path.EndsWith("rollout-config.json") ? $"{{\"default\": \"{url}/appcast.xml\"}}"
-                    : path == "/appcast.xml" ? "<rss><channel></channel></rss>" : "";
-                if (path == "/metrics")
-                    lock (posted) posted.Append(new StreamReader(context.Request.InputStream).ReadToEnd());
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
-            }
-        });
+            .Replace("https://rollout.vendor.example", server.Url).Replace("https://metrics.vendor.example", server.Url + "/metrics"));
 
         var start = new ProcessStartInfo(Path.Combine(bundle, "BELLATIA VPN Client"))
         {
@@ -70,7 +49,8 @@ public class LaunchTests
         Assert.Contains("=== BELLATIA VPN Client (window 1 of 1) ===", output);
         Assert.Contains("EmptyDisconnectedProfileView: \"No saved profiles.", output);
         Assert.Contains("=== application terminated ===", output);
-        lock (posted) Assert.Contains("CLICK_LAUNCH_DESKTOP_APP", posted.ToString());
+        lock (server.Requests)
+            Assert.Contains(server.Requests, r => r.Path == "/metrics" && Encoding.UTF8.GetString(r.Body).Contains("CLICK_LAUNCH_DESKTOP_APP"));
         Directory.Delete(dir, true);
     }
 }

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using AppKit;
 using VELLAREN.Core;
 using VELLAREN.Core.Constants;
@@ -25,35 +22,16 @@ public class UpdaterTests : IDisposable
     private const string Legacy = "https://legacy.example/appcast.xml";
     private const string Endpoint = "cvpn-endpoint-0123.prod.clientvpn.us-east-1.vendor.example";
     private readonly string dir = Directory.CreateTempSubdirectory("updater-").FullName;
-    private readonly HttpListener listener = new HttpListener();
-    private readonly Dictionary<string, (int Status, string Body)> files = new();
-    private readonly string url;
+    private readonly LocalHttpServer server = new LocalHttpServer();
 
     public UpdaterTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        listener.Prefixes.Add(url + "/");
-        listener.Start();
-        Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                var (status, body) = files.GetValueOrDefault(context.Request.Url!.AbsolutePath, (404, ""));
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
-            }
-        });
-        RolloutConfigService.RolloutServerUrl = url;
+        RolloutConfigService.RolloutServerUrl = server.Url;
     }
 
     public void Dispose()
     {
-        listener.Close();
+        server.Dispose();
         Directory.Delete(dir, true);
     }
 
@@ -69,10 +47,10 @@ public class UpdaterTests : IDisposable
     {
         var installed = new OsxAssemblyAccessor().AssemblyVersion;
         var items = string.Join("", new[] { "99.0", installed, "0.1" }.Select(v => $"<item><description>Notes {v}</description>" +
-            $"<enclosure url=\"{url}/update-{v}.sh\" sparkle:version=\"{v}\" sparkle:shortVersionString=\"{v}\" length=\"1\"/></item>"));
-        files["/appcast.xml"] = (200, "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>" + items + "</channel></rss>");
+            $"<enclosure url=\"{server.Url}/update-{v}.sh\" sparkle:version=\"{v}\" sparkle:shortVersionString=\"{v}\" length=\"1\"/></item>"));
+        server.Files["/appcast.xml"] = (200, "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>" + items + "</channel></rss>");
         foreach (var platform in new[] { "OSX", "OSX_ARM64" })
-            files[$"/{platform}/rollout-config.json"] = (200, $"{{\"us-east-1\": \"{url}/appcast.xml\"}}");
+            server.Files[$"/{platform}/rollout-config.json"] = (200, $"{{\"us-east-1\": \"{server.Url}/appcast.xml\"}}");
         var manager = new ConnectionProfileManager(dir);
         AddProfile(manager, Endpoint);
 
@@ -101,10 +79,10 @@ public class UpdaterTests : IDisposable
     [InlineData("failing", "us-east-1", Legacy)]
     public async Task RolloutConfig_NamesTheRegionsAppcastElseFallsBackToLegacy(string platform, string region, string expected)
     {
-        files["/regions/rollout-config.json"] = (200, "{\"us-east-1\": \"http://us-east-1/appcast.xml\"}");
-        files["/default/rollout-config.json"] = (200, "{\"us-east-1\": \"http://us-east-1/appcast.xml\", \"default\": \"http://default/appcast.xml\"}");
-        files["/broken/rollout-config.json"] = (200, "{\"us-east-1\": ");
-        files["/failing/rollout-config.json"] = (500, "{\"us-east-1\": \"http://us-east-1/appcast.xml\"}");
+        server.Files["/regions/rollout-config.json"] = (200, "{\"us-east-1\": \"http://us-east-1/appcast.xml\"}");
+        server.Files["/default/rollout-config.json"] = (200, "{\"us-east-1\": \"http://us-east-1/appcast.xml\", \"default\": \"http://default/appcast.xml\"}");
+        server.Files["/broken/rollout-config.json"] = (200, "{\"us-east-1\": ");
+        server.Files["/failing/rollout-config.json"] = (500, "{\"us-east-1\": \"http://us-east-1/appcast.xml\"}");
 
         Assert.Equal(expected, await new RolloutConfigService(platform, region).ResolveAppcastUrlAsync(Legacy));
     }
@@ -112,7 +90,7 @@ public class UpdaterTests : IDisposable
     [Fact]
     public async Task RolloutConfig_UnreachableServerFallsBackToLegacy()
     {
-        listener.Close();
+        server.Dispose();
         Assert.Equal(Legacy, await new RolloutConfigService("OSX", "us-east-1").ResolveAppcastUrlAsync(Legacy));
     }
 
