@@ -61,8 +61,9 @@ namespace VELLAREN.Core.Utils
             try
             {
                 using var process = Process.Start(startInfo)!;
-                var output = await process.StandardOutput.ReadToEndAsync();
-                await process.WaitForExitAsync();
+                // Not resumed on the caller's context: KillAllOpenVpnProcesses blocks the main thread on this.
+                var output = await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+                await process.WaitForExitAsync().ConfigureAwait(false);
                 return (process.ExitCode, output.Trim());
             }
             catch (Win32Exception e)

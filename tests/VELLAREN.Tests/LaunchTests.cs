@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using VELLAREN.Core.Utils;
 using Xunit;
 
 namespace VELLAREN.Tests;
@@ -41,9 +42,17 @@ public class LaunchTests
         };
         start.Environment["HOME"] = Directory.CreateDirectory(Path.Combine(dir, "home")).FullName;
         using var app = Process.Start(start)!;
-        await app.StandardInput.WriteLineAsync("menu Quit BELLATIA VPN Client");
-        var output = await app.StandardOutput.ReadToEndAsync();
-        await app.WaitForExitAsync();
+        string output;
+        try
+        {
+            await app.StandardInput.WriteLineAsync("menu Quit BELLATIA VPN Client");
+            output = await app.StandardOutput.ReadToEndAsync().WaitAsync(TimeSpan.FromMinutes(1));
+            await app.WaitForExitAsync();
+        }
+        finally
+        {
+            if (!app.HasExited) app.Kill();
+        }
 
         Assert.Equal(0, app.ExitCode);
         Assert.Contains("=== BELLATIA VPN Client (window 1 of 1) ===", output);
@@ -52,5 +61,35 @@ public class LaunchTests
         lock (server.Requests)
             Assert.Contains(server.Requests, r => r.Path == "/metrics" && Encoding.UTF8.GetString(r.Body).Contains("CLICK_LAUNCH_DESKTOP_APP"));
         Directory.Delete(dir, true);
+    }
+
+    // At start the main thread waits for the helper's kill-all before its run loop serves anything posted to it.
+    [Fact]
+    public void KillingLeftoverOpenVpnAtStartDoesNotNeedTheMainThread()
+    {
+        var helper = Path.Combine(Directory.CreateTempSubdirectory("helper-").FullName, "helper");
+        File.WriteAllText(helper, "#!/bin/sh\nsleep 0.3\n");
+        File.SetUnixFileMode(helper, (UnixFileMode)0b111_101_101);
+        var saved = HelperToolUtil.HelperToolPath;
+        HelperToolUtil.HelperToolPath = helper;
+        var main = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new MainThreadNotRunning());
+            HelperToolUtil.KillAllOpenVpnProcesses();
+        }) { IsBackground = true };
+        main.Start();
+        try
+        {
+            Assert.True(main.Join(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            HelperToolUtil.HelperToolPath = saved;
+        }
+    }
+
+    sealed class MainThreadNotRunning : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) { }
     }
 }
