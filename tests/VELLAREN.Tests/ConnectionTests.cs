@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Autofac;
 using VELLAREN.Core;
+using VELLAREN.Core.DI;
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.Metadata;
 using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Utils;
+using VELLAREN.OSX.Model;
 using VELLAREN.OSX.ViewControllers.Model;
 using Xunit;
 
@@ -298,5 +301,43 @@ public class ConnectionTests(VpnServerFixture server) : IClassFixture<VpnServerF
         await Task.Delay(1500);
         lock (details) Assert.Equal(count, details.Count);
         await attempt.Manager.Disconnect();
+    }
+
+    [Fact]
+    public async Task DetailsWindowReportsTheSelectedProfileUntilTheListedProfilesChange()
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterModule(new CoreModule(server.Folder, server.Folder, "", ""));
+        var manager = builder.Build().Resolve<IConnectionProfileManager>();
+        manager.AddProfile("first", server.PasswordProfile);
+        manager.AddProfile("second", server.PasswordProfile);
+        var bag = new ConnectableProfilesBag(manager);
+        var model = new ConnectionDetailsViewModel(bag);
+        var first = bag.ConnectableProfiles.Single(p => p.Profile.ProfileName == "first");
+        var second = bag.ConnectableProfiles.Single(p => p.Profile.ProfileName == "second");
+        first.GetCredentialEventHandler += (_, e) => e.TaskToExecute.SetResult(Alice);
+        TaskCompletionSource<Credentials>? login = null;
+        second.GetCredentialEventHandler += (_, e) => login = e.TaskToExecute;
+        var changed = new List<string?>();
+        first.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        await first.HandleButtonClickedAsync();
+        VpnServerFixture.Wait(() => first.State == ConnectionState.Connected);
+        Assert.Same(first, Assert.Single(model.Profiles));
+        model.SelectedProfile = first;
+        Assert.Contains(nameof(ConnectableProfile.ConnectionDetails), changed);
+
+        // A second profile starts connecting: the list grows, the selection clears and its reporting ends.
+        var connecting = second.HandleButtonClickedAsync();
+        VpnServerFixture.Wait(() => login != null);
+        Assert.Equal(2, model.Profiles.Count);
+        Assert.Null(model.SelectedProfile);
+        var details = first.ConnectionDetails;
+        await Task.Delay(1500);
+        Assert.Equal(details, first.ConnectionDetails);
+
+        login!.SetCanceled();
+        await connecting;
+        await first.HandleButtonClickedAsync();
     }
 }

@@ -32,9 +32,17 @@ public class UninstallTests
     [InlineData("printf 'uninstall success'", "uninstall success")]
     [InlineData("printf 'uninstall failed'; exit 1", "uninstall failed")]
     [InlineData("echo 'rm: cannot remove'", "rm: cannot remove\n")]
+    [InlineData("(sleep 1.5; printf 'uninstall success') &", "uninstall success")]
     public async Task WaitForExitReturnsTheWholeHelperOutput(string script, string output)
     {
         Assert.Equal(output, await UninstallUtils.WaitForExit(Bash(script), -1, false, "failed"));
+    }
+
+    [Fact]
+    public async Task WaitForExitReportsFailureWhenTheHelperCannotStart()
+    {
+        var missing = new Process { StartInfo = { FileName = "/no/such/VELLARENHelperTool", RedirectStandardOutput = true } };
+        Assert.Equal("uninstall failed", await UninstallUtils.WaitForExit(missing, -1, false, "failed"));
     }
 
     [Fact]

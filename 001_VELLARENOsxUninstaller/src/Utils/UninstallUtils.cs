@@ -9,7 +9,7 @@ namespace VELLAREN.OsxUninstaller.Utils
         {
             var helperToolPath = "/Applications/BELLATIA VPN Client/BELLATIA VPN Client.app/Contents/Resources/BELLATIA VPN Client/Contents/MacOS/VELLARENHelperTool";
             
-            var helperProcess = new Process
+            using var helperProcess = new Process
             {
                 EnableRaisingEvents = true,
                 StartInfo =
@@ -34,8 +34,15 @@ namespace VELLAREN.OsxUninstaller.Utils
             // task.
             process.Exited += (s, e) => exitedTcs.TrySetResult(true);
 
-            // Start the process
-            process.Start();
+            // Start the process. A helper that is missing or cannot start reports failure.
+            try
+            {
+                process.Start();
+            }
+            catch (Exception)
+            {
+                return "uninstall failed";
+            }
 
             // Read output asynchronously
             new Thread(() =>
@@ -51,11 +58,9 @@ namespace VELLAREN.OsxUninstaller.Utils
             if (await Task.WhenAny(Task.Delay(timeout), exitedTcs.Task) != exitedTcs.Task) 
                 return "uninstall failed";
             
-            string possibleResult = null;
-            // Exit closes the helper's output, so the reader ends just after it. A reader still
-            // blocked a second later (output held open) gives null, the caller's generic message.
-            if (await Task.WhenAny(outputTcs.Task, Task.Delay(1000)) == outputTcs.Task)
-                possibleResult = outputTcs.Task.Result;   
+            // The exit event can come before the reader has read all the output, so the result
+            // is the whole output once the helper's side of the pipe is closed.
+            string possibleResult = await outputTcs.Task;
 
             return possibleResult;
         }

@@ -27,13 +27,14 @@ namespace VELLAREN.OSX.Model
                 // Only profiles that report connection details, ordered by name.
                 List<ConnectableProfile> profiles = _connectableProfilesBag
                     .ConnectableProfiles.Where((p) => p.ShouldShowConnectionDetails).OrderBy(p => p.Profile.ProfileName).ToList();
-                // When the visible count changes, the selection is dropped and listeners are
-                // notified. For example, three profiles shown and one removed leaves two, and the
-                // selection clears. A change that keeps the count the same does not reset it.
+                // When the visible count changes, the selection is dropped (ending its reporting)
+                // and listeners are notified. For example, three profiles shown and one removed
+                // leaves two, and the selection clears. A change that keeps the count the same
+                // does not reset it.
                 if (lastProfilesCount != profiles.Count)
                 {
                     lastProfilesCount = profiles.Count;
-                    selectedProfile = null;
+                    SelectedProfile = null;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Profile"));
                 }
 

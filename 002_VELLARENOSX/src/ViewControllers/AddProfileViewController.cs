@@ -208,9 +208,9 @@ namespace VELLAREN.OSX.ViewControllers
             catch (OvpnFlagNotSupportedException ex)
             {
                 Log.Error("UI handled exception", ex);
-                // Flag problems are shown under the display name field. This case, like the
+                // Flag problems are shown under the config path field. This case, like the
                 // catch-all, also records the PROFILE_CREATE_ERROR metric as 1.
-                DisplayNameError = string.Format(Strings.OvpnFlagNotSupportedMessage, ex.Flag);
+                ConfigPathError = string.Format(Strings.OvpnFlagNotSupportedMessage, ex.Flag);
                 metricsClient.RecordMetric("PROFILE_CREATE_ERROR", 1);
                 string info = "Flag: " + ex.Flag + ", " + ex.ToString();
                 metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, info);
@@ -218,7 +218,7 @@ namespace VELLAREN.OSX.ViewControllers
             catch (OvpnFlagNotFormattedCorrectlyException ex)
             {
                 Log.Error("UI handled exception", ex);
-                DisplayNameError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, ex.Flag);
+                ConfigPathError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, ex.Flag);
                 string info = "Flag: " + ex.Flag + ", " + ex.ToString();
                 metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, info);
             }

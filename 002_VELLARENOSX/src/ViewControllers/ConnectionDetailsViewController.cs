@@ -55,10 +55,11 @@ namespace VELLAREN.OSX.ViewControllers
                     Profiles = connectionDetailsViewModel.Profiles
                 };
 
-                // A handler is added on every refresh and never removed, so repeated refreshes
-                // stack handlers on the same profiles.
+                // Removing before adding keeps one handler per profile however many times the
+                // table is refreshed; closing the window removes it.
                 foreach (var p in connectionDetailsViewModel.Profiles) {
-                    p.PropertyChanged += (s, e) => HandleProfilePropertyChanged ();
+                    p.PropertyChanged -= HandleProfilePropertyChanged;
+                    p.PropertyChanged += HandleProfilePropertyChanged;
                 }
 
                 ProfileTableView.DataSource = serviceProfiles;
@@ -102,7 +103,7 @@ namespace VELLAREN.OSX.ViewControllers
             connectionDetailsViewModel.SelectedProfile = serviceProfiles.Profiles[(int) ProfileTableView.SelectedRow];
         }
 
-        void HandleProfilePropertyChanged ()
+        void HandleProfilePropertyChanged (object? sender, PropertyChangedEventArgs e)
         {
             InvokeOnMainThread (() =>
             {
@@ -143,6 +144,7 @@ namespace VELLAREN.OSX.ViewControllers
         {
             Log.Debug ("Closing connection details window, stopping reporting for all profiles.");
             foreach (var p in connectionDetailsViewModel.Profiles) {
+                p.PropertyChanged -= HandleProfilePropertyChanged;
                 p.EndConnectionDetailsReporting ();
             }
             return true;

@@ -44,7 +44,7 @@ namespace VELLAREN.OSX.ViewControllers.Model
                 if (_connectionDetails != value)
                 {
                     _connectionDetails = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(State)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ConnectionDetails)));
                 }
             }
         }
