@@ -9,6 +9,7 @@ using VELLAREN.Core.Models;
 using VELLAREN.Core.Preferences;
 using VELLAREN.Core.Utils;
 using VELLAREN.OSX.DI;
+using VELLAREN.OSX.NSConstants;
 using VELLAREN.OSX.ViewControllers;
 using VELLAREN.OSX.ViewControllers.Model;
 using Autofac;
@@ -226,7 +227,7 @@ public class AppDelegate : NSApplicationDelegate
         // result is treated as "No".
         nint result = alert.RunModal();
         // First button is 1000, and each successive button fires the next number up
-        if (result == 1000)
+        if (result == NSAlertConstants.NSFirstButtonReturn)
         {
             Log.Debug($"Send diagnostic logs to vpn client team clicked");
             return true;

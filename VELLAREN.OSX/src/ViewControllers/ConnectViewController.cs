@@ -77,7 +77,7 @@ namespace VELLAREN.OSX.ViewControllers
             };
             // The connected list's top sits 40 points below the Connected label; this is
             // recomputed after the window is resized because the label moves.
-            originalConnectedViewFrameY = (NFloat) ((double) ConnectedCount.Frame.Y -
+            originalConnectedViewFrameY = (NFloat) (ConnectedCount.Frame.Y -
                                                     PaddingBetweenConnectedLabelAndCollectionView);
             ConnectedProfileCollection.WantsLayer = true;
             ConnectedProfileCollection.CollectionViewLayout = layout;
@@ -126,8 +126,7 @@ namespace VELLAREN.OSX.ViewControllers
             EmptyDisconnectedProfileView.StringValue = VELLAREN.Core.Strings.DisconnectedProfilesListEmptyPlaceholder;
             DisconnectedLabel.StringValue = VELLAREN.Core.Strings.Disconnected;
             ConnectedCount.StringValue = VELLAREN.Core.Strings.Connected;
-            // The limit shown in the note is the literal 5.
-            ConnectedViewNote.StringValue = string.Format (VELLAREN.Core.Strings.MaximumAllowedProfilesLabel, 5);
+            ConnectedViewNote.StringValue = string.Format (VELLAREN.Core.Strings.MaximumAllowedProfilesLabel, VELLAREN.Core.ConnectionCoordinator.MaxConnections);
         }
 
         void RegisterProfileHandlers ()
@@ -234,7 +233,7 @@ namespace VELLAREN.OSX.ViewControllers
         {
             int itemCount = ConnectedProfileDataSource.Data.Count == 0 ? 1 : ConnectedProfileDataSource.Data.Count;
             double connectedCollectionHeight = itemCount * (ProfileItemHeight + (InterProfileItemPadding * 2));
-            double connectedProfileViewFrameY = (double) originalConnectedViewFrameY - connectedCollectionHeight;
+            double connectedProfileViewFrameY = originalConnectedViewFrameY - connectedCollectionHeight;
 
             double disconnectedLabelFrameY = connectedProfileViewFrameY - InterCollectionViewSpace;
 
@@ -260,9 +259,9 @@ namespace VELLAREN.OSX.ViewControllers
                 View.Window.SetFrame (windowFrame, true);
 
                 // recalculate connected profile frame
-                originalConnectedViewFrameY = (NFloat) ((double) ConnectedCount.Frame.Y -
+                originalConnectedViewFrameY = (NFloat) (ConnectedCount.Frame.Y -
                                                         PaddingBetweenConnectedLabelAndCollectionView);
-                connectedProfileViewFrameY = (double) originalConnectedViewFrameY - connectedCollectionHeight;
+                connectedProfileViewFrameY = originalConnectedViewFrameY - connectedCollectionHeight;
 
                 // recalculate disconnected profile frame
                 disconnectedLabelFrameY = connectedProfileViewFrameY - InterCollectionViewSpace;
@@ -274,7 +273,7 @@ namespace VELLAREN.OSX.ViewControllers
                 ConnectedProfileScrollView.Frame.X,
                 connectedProfileViewFrameY + ViewPadding,
                 ConnectedProfileScrollView.Frame.Width,
-                connectedCollectionHeight + 0);
+                connectedCollectionHeight);
             DisconnectedLabel.Frame = new CGRect (
                 DisconnectedLabel.Frame.X,
                 disconnectedLabelFrameY + ViewPadding,

@@ -123,8 +123,7 @@ namespace VELLAREN.OSX.ViewControllers
                 try
                 {
                     profileManager.RemoveProfile(profileToRemoveName);
-                    var profileDeletedType = "PROFILE_DELETED";
-                    metricsClient.RecordAnalytic(profileDeletedType, 1, "", "");
+                    metricsClient.RecordAnalytic("PROFILE_DELETED", 1, "", "");
                     // A zero error metric on success gives the error count a matching denominator.
                     metricsClient.RecordMetric("PROFILE_DELETE_ERROR", 0);
                 }

@@ -124,13 +124,11 @@ namespace VELLAREN.OSX.ViewControllers
                 QuitApp();
             };
             
-            var items = new NSMenuItem[] {
+            return new NSMenuItem[] {
                 NSMenuItem.SeparatorItem,
                 openMenuItem,
                 quitMenuItem
             };
-                
-            return items;
         }
 
         private NSMenuItem RenderConnectedProfilesSectionHeader(bool anyConnected) {

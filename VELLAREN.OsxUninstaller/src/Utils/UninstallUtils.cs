@@ -17,7 +17,7 @@ namespace VELLAREN.OsxUninstaller.Utils
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     FileName = helperToolPath,
-                    Arguments = string.Format("--uninstall")
+                    Arguments = "--uninstall"
                 }
             };
 
@@ -60,9 +60,7 @@ namespace VELLAREN.OsxUninstaller.Utils
             
             // The exit event can come before the reader has read all the output, so the result
             // is the whole output once the helper's side of the pipe is closed.
-            string possibleResult = await outputTcs.Task;
-
-            return possibleResult;
+            return await outputTcs.Task;
         }
     }
 }

@@ -440,9 +440,8 @@ namespace VELLAREN.OSX.ViewControllers.Model
                 else if (@event.Exception is SamlAssertionNotFoundException)
                 {
                     alertErrorMessage = Strings.SamlAcsInternalError;
-                    SamlAssertionNotFoundException samlAssertionNotFound = (SamlAssertionNotFoundException)@event.Exception;
                     _metricsClient.RecordMetric("UI_APP_VPN_CONNECT_ATTEMPT_FAIL_SAML_READ_ASSERTION");
-                    _metricsClient.RecordAnalytic("UI_APP_VPN_CONNECT_ATTEMPT_FAIL_SAML_READ_ASSERTION", 1, samlAssertionNotFound.ToString(), cvpnEndpointId);
+                    _metricsClient.RecordAnalytic("UI_APP_VPN_CONNECT_ATTEMPT_FAIL_SAML_READ_ASSERTION", 1, @event.Exception.ToString(), cvpnEndpointId);
                 }
                 else if (@event.Exception is DoubleLoginException || @event.Exception is DoubleStartFlowException || @event.Exception is SamlManagerAlreadyInUseException)
                 {
@@ -541,8 +540,7 @@ namespace VELLAREN.OSX.ViewControllers.Model
                     }
                     else if (@event.Exception is MaxConnectionRegisteredException)
                     {
-                        // The maximum number of profiles is passed here as the literal 5.
-                        alertErrorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, 5);
+                        alertErrorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, ConnectionCoordinator.MaxConnections);
                         _metricsClient.RecordMetric("MULTI_ENDPOINT_MAX_CONN_EXCEPTION");
                     }
                     else if (@event.Exception is ConflictingRouteException conflictingRouteException)
