@@ -82,14 +82,14 @@ namespace VELLAREN.OSX.ViewControllers
             ConnectedProfileCollection.WantsLayer = true;
             ConnectedProfileCollection.CollectionViewLayout = layout;
 
-            var labelStackLayout = new NSCollectionViewFlowLayout {
+            var disconnectedProfileLayout = new NSCollectionViewFlowLayout {
                 ItemSize = new CGSize (ProfileItemWidth, ProfileItemHeight),
                 SectionInset = new NSEdgeInsets (nfloatZero, nfloatZero, nfloatZero, nfloatZero),
                 MinimumInteritemSpacing = nfloatZero,
                 MinimumLineSpacing = InterProfileItemPadding
             };
             DisconnectedProfileCollection.WantsLayer = true;
-            DisconnectedProfileCollection.CollectionViewLayout = labelStackLayout;
+            DisconnectedProfileCollection.CollectionViewLayout = disconnectedProfileLayout;
 
             // Both data sources read the same profile bag and split it with complementary filters,
             // so every profile appears in exactly one list.

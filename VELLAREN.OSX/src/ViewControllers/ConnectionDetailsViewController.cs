@@ -50,7 +50,7 @@ namespace VELLAREN.OSX.ViewControllers
         {
             InvokeOnMainThread (() =>
             {
-                var serviceProfiles = new ConnectableProfileTableDataSource
+                var profileTableDataSource = new ConnectableProfileTableDataSource
                 {
                     Profiles = connectionDetailsViewModel.Profiles
                 };
@@ -62,7 +62,7 @@ namespace VELLAREN.OSX.ViewControllers
                     p.PropertyChanged += HandleProfilePropertyChanged;
                 }
 
-                ProfileTableView.DataSource = serviceProfiles;
+                ProfileTableView.DataSource = profileTableDataSource;
                 // Removing before adding keeps exactly one selection handler however many times
                 // the table is refreshed.
                 ProfileTableView.SelectionDidChange -= HandleTableSelectionChange;
@@ -84,7 +84,7 @@ namespace VELLAREN.OSX.ViewControllers
 
         void HandleTableSelectionChange (object? sender, System.EventArgs eventArgs)
         {
-            var serviceProfiles = new ConnectableProfileTableDataSource
+            var profileTableDataSource = new ConnectableProfileTableDataSource
             {
                 Profiles = connectionDetailsViewModel.Profiles
             };
@@ -97,10 +97,10 @@ namespace VELLAREN.OSX.ViewControllers
                 return;
             }
             Log.Verbose ($"Selection changed. Selected profile index: {ProfileTableView.SelectedRow}. " +
-                         $"Profile: {serviceProfiles.Profiles[(int) ProfileTableView.SelectedRow].Profile.ProfileName}");
+                         $"Profile: {profileTableDataSource.Profiles[(int) ProfileTableView.SelectedRow].Profile.ProfileName}");
             // Assumes the row index matches the view model's Profiles order, because the table's
             // data source is built from the same list.
-            connectionDetailsViewModel.SelectedProfile = serviceProfiles.Profiles[(int) ProfileTableView.SelectedRow];
+            connectionDetailsViewModel.SelectedProfile = profileTableDataSource.Profiles[(int) ProfileTableView.SelectedRow];
         }
 
         void HandleProfilePropertyChanged (object? sender, PropertyChangedEventArgs e)

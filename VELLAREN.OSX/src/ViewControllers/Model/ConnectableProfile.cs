@@ -250,9 +250,9 @@ namespace VELLAREN.OSX.ViewControllers.Model
             // exception produces metrics, and no banner appears.
             if (@event.BannerMessage != null)
             {
-                string str = @event.BannerMessage;
-                Log.Debug("Received compliance message " + str + ". Show to user.");
-                _bannerAppearEvent = new BannerAppearEvent(str);
+                string bannerMessage = @event.BannerMessage;
+                Log.Debug("Received compliance message " + bannerMessage + ". Show to user.");
+                _bannerAppearEvent = new BannerAppearEvent(bannerMessage);
             }
             else
             {
